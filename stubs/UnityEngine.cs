@@ -92,8 +92,8 @@ namespace UnityEngine
     // Its stand-in form is a text file of asset paths, one a line; each asset is blank and named by its file
     public class AssetBundle : Object
     {
+        // By path; null until loaded
         private readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
-        private readonly HashSet<string> paths = new HashSet<string>();
 
         public static AssetBundle LoadFromStream(Stream stream)
         {
@@ -102,7 +102,7 @@ namespace UnityEngine
             {
                 for (string line; (line = reader.ReadLine()) != null;)
                 {
-                    bundle.paths.Add(line.Trim());
+                    bundle.assets[line.Trim()] = null;
                 }
             }
             return bundle;
@@ -111,11 +111,11 @@ namespace UnityEngine
         public T LoadAsset<T>(string name) where T : Object, new()
         {
             var path = name.Replace('\\', '/');
-            if (!paths.Contains(path))
+            if (!assets.TryGetValue(path, out var asset))
             {
                 return null;
             }
-            if (!assets.TryGetValue(path, out var asset))
+            if (asset == null)
             {
                 assets[path] = asset = new T { name = Path.GetFileNameWithoutExtension(path) };
             }
