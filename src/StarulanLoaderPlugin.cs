@@ -97,8 +97,8 @@ namespace StarulanLoader
 
                 // This line throws if modelTransform is null. That throw is caught by the general
                 // Exception handler, not by the null check on the next line.
-                var modelTransform = modelLocator.modelTransform.gameObject;
-                var modelSkinController = modelTransform ? modelTransform.GetComponent<ModelSkinController>() : null;
+                var modelObject = modelLocator.modelTransform.gameObject;
+                var modelSkinController = modelObject ? modelObject.GetComponent<ModelSkinController>() : null;
                 if (!modelSkinController)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{loaderBodyName}\" because it doesn't have \"ModelSkinController\" component");
@@ -108,7 +108,7 @@ namespace StarulanLoader
                 // Get renderers of character model
                 // Assume original loader skin GameObject's order of children is same for mine (Arms, Body, Face) 
                 // and check for first 3 renderers in hierarchy
-                var renderers = modelTransform.GetComponentsInChildren<Renderer>(true);
+                var renderers = modelObject.GetComponentsInChildren<Renderer>(true);
 
                 var skin = ScriptableObject.CreateInstance<SkinDef>();
 
@@ -116,7 +116,7 @@ namespace StarulanLoader
                 TryCatchThrow("Icon", () => skin.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\StarulanLoader\\Icons\\StarulanSkinDefIcon.png"));
                 skin.name = skinName;
                 skin.nameToken = "PELROZO_SKIN_STARULANSKINDEF_NAME"; // Load skin name from Language for more flexibility
-                skin.rootObject = modelTransform;
+                skin.rootObject = modelObject;
                 TryCatchThrow("Base Skins", () => skin.baseSkins = Array.Empty<SkinDef>());
                 TryCatchThrow("Unlockable Name", () => skin.unlockableDef = null);
                 TryCatchThrow("Game Object Activations", () => skin.gameObjectActivations = Array.Empty<SkinDef.GameObjectActivation>());
