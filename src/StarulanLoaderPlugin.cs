@@ -66,7 +66,7 @@ namespace StarulanLoader
             {
                 Material material = assetBundle.LoadAsset<Material>(materialPath);
                 // If a path is missing from the bundle, LoadAsset returns null and this line
-                // throws, which ends Start before the language hook is added.
+                // throws, which ends Start.
                 material.shader = shader;
                 materialsWithRoRShader.Add(material);
             }
